@@ -27,13 +27,6 @@ typedef struct { uint8_t DeleteFile; } FileDispositionInfo;
 typedef struct { int fd; dev_t dev; ino_t ino; char path[4096]; } Marked;
 static Marked marked[16];
 
-static size_t utf16_length(const mono_unichar2 *text)
-{
-    size_t length = 0;
-    while (text[length]) length++;
-    return length;
-}
-
 /* Opens the file behind an O_PATH descriptor through Mono's own MonoIO.Open, so that FileStream
  * accepts the handle and Mono enforces the share mode against its other opens. */
 static void *mono_open(int path_fd, uint32_t share)
@@ -73,8 +66,7 @@ void *CreateFileW(const mono_unichar2 *file_name, uint32_t desired_access, uint3
 {
     (void)desired_access; (void)security_attributes; (void)creation_disposition;
     (void)flags_and_attributes; (void)template_file;
-    MonoString *managed = mono_string_new_utf16(mono_domain_get(), file_name, (int32_t)utf16_length(file_name));
-    char *path = mono_string_to_utf8(managed);
+    char *path = mono_string_to_utf8(mono_string_from_utf16((mono_unichar2 *)file_name));
     /* The object at the path itself, not what a final link points to. */
     int fd = open(path, O_PATH | O_NOFOLLOW | O_CLOEXEC);
     mono_free(path);
