@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace BribeTro.FreeHelper
@@ -161,8 +162,12 @@ namespace BribeTro.FreeHelper
 
         public static string ValidateProject(string input)
         {
-            // Relative paths are refused rather than resolved against the current folder.
-            if (string.IsNullOrWhiteSpace(input) || !Path.IsPathRooted(input))
+            // Relative paths are refused rather than resolved against the current folder. Windows
+            // counts "C:proj", "C:" and "\proj" as rooted though they resolve against the current
+            // folder or drive, so there a path must start with a drive and a separator, or with two
+            // separators.
+            if (string.IsNullOrWhiteSpace(input) || !Path.IsPathRooted(input)
+                || (Path.DirectorySeparatorChar == '\\' && !Regex.IsMatch(input, @"^([A-Za-z]:[\\/]|[\\/]{2})")))
             {
                 throw new SafetyException("Select an absolute path to an existing project folder.", 3);
             }
