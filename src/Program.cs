@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using Microsoft.Win32.SafeHandles;
 
 namespace BribeTro.FreeHelper
 {
@@ -688,7 +689,7 @@ namespace BribeTro.FreeHelper
         private const uint FileAttributeReparsePoint = 0x00000400;
         private readonly FileStream stream;
 
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential)]
         private struct FileAttributeTagInfo
         {
             public uint FileAttributes;
@@ -698,32 +699,32 @@ namespace BribeTro.FreeHelper
         /// <summary>
         /// A single one-byte flag: 1 requests deletion when the handle closes, 0 cancels it.
         /// </summary>
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential)]
         private struct FileDispositionInfo
         {
             public byte DeleteFile;
         }
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
-        private static extern Microsoft.Win32.SafeHandles.SafeFileHandle CreateFile(
+        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        private static extern SafeFileHandle CreateFile(
             string fileName,
             uint desiredAccess,
             uint shareMode,
-            System.IntPtr securityAttributes,
+            IntPtr securityAttributes,
             uint creationDisposition,
             uint flagsAndAttributes,
-            System.IntPtr templateFile);
+            IntPtr templateFile);
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
+        [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool GetFileInformationByHandleEx(
-            Microsoft.Win32.SafeHandles.SafeFileHandle file,
+            SafeFileHandle file,
             int informationClass,
             out FileAttributeTagInfo information,
             uint bufferSize);
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
+        [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool SetFileInformationByHandle(
-            Microsoft.Win32.SafeHandles.SafeFileHandle file,
+            SafeFileHandle file,
             int informationClass,
             ref FileDispositionInfo information,
             uint bufferSize);
@@ -739,7 +740,7 @@ namespace BribeTro.FreeHelper
             // Share mode 0 locks out every other opener while this handle lives. The reparse-point
             // flag opens a link itself rather than its target, so the attribute check below sees
             // the link instead of following it.
-            Microsoft.Win32.SafeHandles.SafeFileHandle handle = CreateFile(
+            SafeFileHandle handle = CreateFile(
                 path,
                 GenericRead | DeleteAccess,
                 0,
