@@ -18,7 +18,4 @@ namespace BribeTro.FreeHelper {
             }
         }
     }
-    internal static class InstallerHelpAccess {
-        public static string ReadHelpText(string name) => HelpResource.Read(name);
-    }
 }

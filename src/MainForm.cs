@@ -79,7 +79,7 @@ namespace BribeTro.FreeHelper {
             var text=new TextBox{
                 Dock=DockStyle.Fill,ReadOnly=true,Multiline=true,BorderStyle=BorderStyle.None,
                 BackColor=Color.White,ForeColor=Color.FromArgb(50,48,44),Font=new Font("Segoe UI",10f),
-                WordWrap=true,ScrollBars=ScrollBars.Vertical,Text=InstallerHelpAccess.ReadHelpText(resource)
+                WordWrap=true,ScrollBars=ScrollBars.Vertical,Text=HelpResource.Read(resource)
             };
             page.Controls.Add(text);
             tabs.TabPages.Add(page);
