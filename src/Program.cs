@@ -599,14 +599,15 @@ namespace BribeTro.FreeHelper
             // The temporary file sits in the destination folder, so the move is a rename within
             // one volume. The random name plus CreateNew means an existing file is never reused.
             string temporary = Path.Combine(parent, ".free-ai-helper-" + Guid.NewGuid().ToString("N") + ".tmp");
-            bool moved = false;
+            bool temporaryExists = false;
             try
             {
-                // moved is true from the moment the temporary file exists until File.Move
-                // succeeds. While it is true, the finally block tries to remove the leftover.
+                // temporaryExists is true from the moment the temporary file exists until
+                // File.Move succeeds. While it is true, the finally block tries to remove the
+                // leftover.
                 using (FileStream stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
-                    moved = true;
+                    temporaryExists = true;
                     stream.Write(contents, 0, contents.Length);
                     // The content reaches disk before the file takes the destination name.
                     stream.Flush(true);
@@ -616,11 +617,11 @@ namespace BribeTro.FreeHelper
                 // File.Move fails if the destination exists, so a file that appeared after the
                 // earlier checks is not overwritten.
                 File.Move(temporary, destination);
-                moved = false;
+                temporaryExists = false;
             }
             finally
             {
-                if (moved)
+                if (temporaryExists)
                 {
                     DeleteIfPrefix(temporary, contents);
                 }
